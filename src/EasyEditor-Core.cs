@@ -6,7 +6,6 @@ using System.Linq;
 using System.Runtime.InteropServices;
 using System.Xml.Serialization;
 using Accessibility;
-using UIAutomationClient;
 using IOPath = System.IO.Path;
 
 namespace EasyEditor

@@ -38,7 +38,7 @@ static class EditorProgram {
    // Only the per-user mutex below decides whether this is the first instance, so each Windows
    // user can run one copy.
    using( Mutex global=new Mutex( false,"Local\\EasyEditor2_Running" ) ) {
-   using( Mutex mutex=new Mutex( false,"Local\\EasyEditor2_"+WindowsIdentity.GetCurrent().User.Value ) ) {
+   using( Mutex mutex=new Mutex( false,"Local\\EasyEditor2_"+Environment.UserName ) ) {
     bool first;
     // WaitOne(0) never blocks. An abandoned mutex still passes ownership to this thread, so a copy
     // that crashed does not stop the next one from starting.
@@ -192,9 +192,9 @@ public static class EditorWindowPreferences {
 }
 static class ConverterLaunchSignal {
  /// <summary>
- /// The user SID in the name pairs the event with that user's single-instance mutex.
+ /// The user name in the name pairs the event with that user's single-instance mutex.
  /// </summary>
- internal static string Name { get { return "Local\\EasyEditor2_Converter_"+WindowsIdentity.GetCurrent().User.Value; } }
+ internal static string Name { get { return "Local\\EasyEditor2_Converter_"+Environment.UserName; } }
  internal static void Send() { try { using( EventWaitHandle signal=EventWaitHandle.OpenExisting( Name ) ) { signal.Set(); } } catch( WaitHandleCannotBeOpenedException ) { } }
 }
 public enum DemoMode { Ready=0,Active=1,Expired=2,Blocked=3 }
@@ -202,6 +202,7 @@ interface IDemoStore { DemoRecord[] Read(); void Write( DemoRecord record ); }
 interface IDemoClock { DateTime UtcNow { get; } long UptimeTicks { get; } }
 public enum CompressionHardware { Cpu=0,Nvidia=1,Intel=2,Amd=3,Auto=4 }
 interface IEditorAccess { EditorAccessStatus Read( string pc ); EditorAccessStatus Start( string pc ); }
+interface IOnlineEditorAccess { }
 public static class KeyIdentity { public const string PublicXml="<RSAKeyValue><Modulus>ydn4z3UkGuvuAycFAhNKAyeim43JAv5K0EJf36NTWpQTSuEwgjlk+7TghHG94cIwPnRhZZsB2Qywmip3X22QFvHQAWMbmimxTjwXcG9d6+KyjNxdx7xfTAbuxQQIBIDUNMmppj0KCB36Jv4GTXV0ZC33m2Jh/cAC5NuCpbfZgIuExPJxM1q2m6M0gamF09iAfxtRNlV7vEYDPE1A83BuiM5Xk7zgEy5lOAgLHJ2uc7D0JnpA0QYp0IM9FcZizQ0d8asWE16HkG3xjlfEGmMq2NJLUlm9PPTT03kQC0erzF42lRMk5qwzpHjjO10yjSih07QdIaN49otaCSLgOcvlhzJ5QPonX+pB71qZYtW9PCSUBZdR8R4wgltLkgF4TtAZNav3NaqzkSFtWGahM3rF2pyZSRW1QXQz1/iU3/gSO+8JFcW0pIKl7VcoPG/bqtWrfKP0jybsT87FaOffZz6KG6R1gSDh6Llxu90q//rRAPUmm+N9byn1lhmNJUsyil5d</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"; }
 public interface IClipCutHost { ClipSnapshot Read(); void Mark(); void Go( bool end ); string Position(); string Step( int frames ); void Trim( bool head,bool ripple ); void SetRipple( bool value ); void Next(); void Check(); }
 public interface ITransitionHost { void Check(); TransitionSelection Read(); void Move( bool right ); void Apply( string name,ClipSnapshot target ); }

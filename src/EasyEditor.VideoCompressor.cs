@@ -30,7 +30,7 @@ namespace EasyEditor {
                 throw new OperationCanceledException();
         }
 
-        string Exec(string engine, IEnumerable<string> args, double seconds, bool probe, int timeoutSeconds = 0) {
+        internal string Exec(string engine, IEnumerable<string> args, double seconds, bool probe, int timeoutSeconds = 0) {
             var log = new StringBuilder();
             var sync = new object();
             int pct = -1;
@@ -334,5 +334,31 @@ namespace EasyEditor {
                 lock (gate) { Busy = false; }
             }
         }
+    }
+
+    public sealed class CompressionOptions {
+        public int Quality, Resolution, Speed;
+        public bool Hevc, Gpu;
+        public CompressionHardware Hardware;
+
+        // EncodingArguments indexes its arrays with Quality, Resolution and Speed.
+        public void Validate() {
+            if (Quality < 0 || Quality > 2 || Resolution < 0 || Resolution > 2 || Speed < 0 || Speed > 2 || !Enum.IsDefined(typeof(CompressionHardware), Hardware))
+                throw new ArgumentException("Invalid compression options.");
+        }
+    }
+
+    public sealed class CompressionMedia {
+        public double Duration;
+        public int Width, Height;
+        public long Bytes;
+        public bool Hdr;
+    }
+
+    public sealed class CompressionResult {
+        public string Input, Output, EncoderUsed;
+        public long Before, After, EstimatedFullBytes;
+        public double Duration, SampleSeconds;
+        public bool CpuFallback;
     }
 }

@@ -333,6 +333,65 @@ namespace EasyEditor {
             using (var pen=new Pen(Color.FromArgb(42,190,177),2)) e.Graphics.DrawLine(pen,0,Height-1,Width,Height-1);
         }
     }
+    public class CardPanel : Panel {
+        public CardPanel() { DoubleBuffered=true; BackColor=Theme.Card; }
+        protected override void OnPaint(PaintEventArgs e) {
+            base.OnPaint(e);
+            using (var pen=new Pen(Theme.Line)) e.Graphics.DrawRectangle(pen,0,0,Width-1,Height-1);
+        }
+    }
+    /// <summary>
+    /// A small timeline drawn over AccentPanel's gradient: clips on a track, and unless Hero is set,
+    /// the part that Clip In/Out Cut trims at the Out end, and at the In end too when BothEnds.
+    /// </summary>
+    public sealed class TimelineArt : Control {
+        public bool Hero, BothEnds = true;
+        public int Frames = 10;
+        public TimelineArt() { SetStyle(ControlStyles.SupportsTransparentBackColor|ControlStyles.OptimizedDoubleBuffer|ControlStyles.AllPaintingInWmPaint|ControlStyles.UserPaint|ControlStyles.ResizeRedraw,true); BackColor=Color.Transparent; }
+        protected override void OnPaint(PaintEventArgs e) {
+            base.OnPaint(e);
+            int x=10, w=Width-20, y=Height/2-14, h=28;
+            using (var track=new SolidBrush(Theme.Line)) e.Graphics.FillRectangle(track,x,y+h+6,w,3);
+            if (Hero) {
+                // Three clips and a playhead.
+                int[] widths={w*3/10,w*4/10,w-w*7/10}; Color[] colors={Theme.Cyan,Theme.Purple,Theme.Cyan};
+                for (int i=0, left=x; i<3; left+=widths[i], i++) using (var clip=new SolidBrush(colors[i])) e.Graphics.FillRectangle(clip,left+2,y,widths[i]-4,h);
+                using (var head=new Pen(Theme.Red,2)) e.Graphics.DrawLine(head,x+w*55/100,y-8,x+w*55/100,y+h+12);
+                return;
+            }
+            // The trimmed width grows with the frame count, up to a quarter of the clip.
+            int cut=6+w*Math.Min(Math.Max(Frames,1),100)/400, head0=BothEnds?cut:0;
+            using (var clip=new SolidBrush(Theme.Cyan)) e.Graphics.FillRectangle(clip,x+head0,y,w-head0-cut,h);
+            using (var trim=new SolidBrush(Color.FromArgb(150,Theme.Red))) using (var font=Theme.Font(8f,FontStyle.Bold)) using (var text=new SolidBrush(Theme.Text)) {
+                foreach (int left in BothEnds?new[]{x,x+w-cut}:new[]{x+w-cut}) {
+                    e.Graphics.FillRectangle(trim,left,y,cut,h);
+                    var label=TextRenderer.MeasureText(Frames+"f",font);
+                    e.Graphics.DrawString(Frames+"f",font,text,left+cut/2-label.Width/2,y-label.Height-2);
+                }
+            }
+        }
+    }
+    /// <summary>
+    /// The drawn art is not in this source: each picture is a blank, transparent placeholder of the
+    /// requested size. Callers own and dispose what they get.
+    /// </summary>
+    public static class IconArt {
+        public static Bitmap AppBitmap(int size) { return new Bitmap(size,size,System.Drawing.Imaging.PixelFormat.Format32bppArgb); }
+        public static Bitmap Symbol(string kind,int size) { return AppBitmap(size); }
+        /// <summary>
+        /// A 32 x 32 icon of that blank picture in the classic ICO layout: the directory, a
+        /// BITMAPINFOHEADER of double height, the 32-bit pixels and the AND mask.
+        /// </summary>
+        public static Icon Create() {
+            const int size=32; int pixels=size*size*4, mask=size*4;
+            var stream=new System.IO.MemoryStream(); var w=new System.IO.BinaryWriter(stream);
+            w.Write((short)0); w.Write((short)1); w.Write((short)1);
+            w.Write((byte)size); w.Write((byte)size); w.Write((short)0); w.Write((short)1); w.Write((short)32); w.Write(40+pixels+mask); w.Write(22);
+            w.Write(40); w.Write(size); w.Write(size*2); w.Write((short)1); w.Write((short)32); w.Write(0); w.Write(pixels+mask); w.Write(0L); w.Write(0L);
+            w.Write(new byte[pixels]); for (int i=0; i<mask; i++) w.Write((byte)0xFF);
+            stream.Position=0; return new Icon(stream);
+        }
+    }
     public sealed class DarkSelect : UserControl {
         readonly string[] values;
         readonly Button button;

@@ -49,10 +49,10 @@ namespace EasyEditor
             var pages = new[] { "Studio", "Effects", "Transitions", "Clip In/Out Cut", "Stabilizer", "Timeline cleanup", "Project & sequence", "Speed & freeze", "Export & panels", "Licence", "Profiles", "AI Video Convertor" };
             sidebar = new Panel { Dock = DockStyle.Top, Height = Px(115), BackColor = Theme.Side };
             Controls.Add(sidebar);
-            var brand = new PictureBox { Location = new Point(Px(15), Px(10)), Size = new Size(Px(42), Px(42)), Image = IconArt.AppBitmap(64), SizeMode = PictureBoxSizeMode.Zoom };
+            var brandImage = IconArt.AppBitmap(64); var brand = new PictureBox { Location = new Point(Px(15), Px(10)), Size = new Size(Px(42), Px(42)), Image = brandImage, SizeMode = PictureBoxSizeMode.Zoom };
             // The PictureBox does not own its Image, so the bitmap is disposed together with the
-            // control.
-            brand.Disposed += delegate { brand.Image.Dispose(); };
+            // control. It is held here, because Mono's PictureBox drops its Image before Disposed.
+            brand.Disposed += delegate { brandImage.Dispose(); };
             sidebar.Controls.Add(brand);
             var name = Theme.Label("EASY AI EDITOR 2.0", Px(67), Px(10), Px(330), Px(30), 18, Theme.Cyan, FontStyle.Bold);
             sidebar.Controls.Add(name);

@@ -365,4 +365,80 @@ public sealed class StudioHost : ITransitionHost {
     /// </summary>
     public void Apply(string name,ClipSnapshot target){Check();string data=String.Join("\n",new[]{name,target.Name,target.In,target.Out}.Select(value=>Product.B64(Encoding.UTF8.GetBytes(value))));session.StudioCall("studio-apply",data,cancel);}
 }
+/// <summary>
+/// The Win32 calls (user32) that read and drive EDIUS, the start's F8 hotkey and the key injector.
+/// </summary>
+public static class Native {
+    public delegate bool EnumProc(IntPtr window, IntPtr parameter);
+    [StructLayout(LayoutKind.Sequential)] public struct ScreenPoint { public int X, Y; }
+    [StructLayout(LayoutKind.Sequential)] public struct WindowRect { public int Left, Top, Right, Bottom; }
+    [StructLayout(LayoutKind.Sequential)] public struct GuiInfo { public int Size; public uint Flags; public IntPtr Active, Focus, Capture, MenuOwner, MoveSize, Caret; public WindowRect CaretRect; }
+    [StructLayout(LayoutKind.Sequential)] public struct KeyboardInput { public ushort Vk, Scan; public uint Flags, Time; public IntPtr Extra; }
+    [StructLayout(LayoutKind.Sequential)] struct MouseInput { public int X, Y; public uint Data, Flags, Time; public IntPtr Extra; }
+    // The mouse member makes the union as large as MOUSEINPUT, so KeyInput has the INPUT size that
+    // SendInput requires: 28 bytes in a 32-bit process, 40 in a 64-bit one.
+    [StructLayout(LayoutKind.Explicit)] public struct InputUnion { [FieldOffset(0)] MouseInput Mouse; [FieldOffset(0)] public KeyboardInput Keyboard; }
+    [StructLayout(LayoutKind.Sequential)] public struct KeyInput { public uint Type; public InputUnion Data; }
+    [DllImport("user32.dll")] public static extern short GetAsyncKeyState(int key);
+    [DllImport("user32.dll", SetLastError=true)] public static extern uint SendInput(uint count, KeyInput[] inputs, int size);
+    [DllImport("user32.dll", CharSet=CharSet.Unicode)] public static extern short VkKeyScan(char character);
+    [DllImport("user32.dll")] public static extern bool EnumWindows(EnumProc callback, IntPtr parameter);
+    [DllImport("user32.dll")] static extern bool EnumChildWindows(IntPtr window, EnumProc callback, IntPtr parameter);
+    [DllImport("user32.dll")] public static extern uint GetWindowThreadProcessId(IntPtr window, out uint pid);
+    [DllImport("user32.dll")] public static extern bool IsWindowVisible(IntPtr window);
+    [DllImport("user32.dll")] public static extern bool IsWindowEnabled(IntPtr window);
+    [DllImport("user32.dll")] public static extern bool IsChild(IntPtr parent, IntPtr window);
+    [DllImport("user32.dll")] public static extern IntPtr GetMenu(IntPtr window);
+    [DllImport("user32.dll")] public static extern IntPtr GetSubMenu(IntPtr menu, int position);
+    [DllImport("user32.dll")] public static extern int GetMenuItemCount(IntPtr menu);
+    [DllImport("user32.dll")] public static extern uint GetMenuItemID(IntPtr menu, int position);
+    [DllImport("user32.dll", CharSet=CharSet.Unicode)] public static extern int GetMenuString(IntPtr menu, uint item, StringBuilder text, int max, uint flags);
+    [DllImport("user32.dll")] public static extern uint GetMenuState(IntPtr menu, uint item, uint flags);
+    [DllImport("user32.dll", CharSet=CharSet.Unicode)] public static extern IntPtr SendMessageTimeout(IntPtr window, uint message, IntPtr wParam, IntPtr lParam, uint flags, uint timeout, out IntPtr result);
+    /// <summary>
+    /// The SendMessageTimeout form for WM_GETTEXT: the text is written into the StringBuilder.
+    /// </summary>
+    [DllImport("user32.dll", CharSet=CharSet.Unicode, EntryPoint="SendMessageTimeoutW")] public static extern IntPtr ReadText(IntPtr window, uint message, IntPtr capacity, StringBuilder text, uint flags, uint timeout, out IntPtr result);
+    [DllImport("user32.dll")] public static extern bool GetGUIThreadInfo(uint thread, ref GuiInfo info);
+    [DllImport("user32.dll")] public static extern IntPtr GetForegroundWindow();
+    [DllImport("user32.dll")] public static extern bool SetForegroundWindow(IntPtr window);
+    [DllImport("user32.dll")] public static extern bool GetWindowRect(IntPtr window, out WindowRect rect);
+    [DllImport("user32.dll")] public static extern IntPtr WindowFromPoint(ScreenPoint point);
+    [DllImport("user32.dll")] public static extern bool GetCursorPos(out ScreenPoint point);
+    [DllImport("user32.dll")] public static extern bool SetCursorPos(int x, int y);
+    [DllImport("user32.dll")] public static extern void mouse_event(uint flags, uint x, uint y, uint data, UIntPtr extra);
+    [DllImport("user32.dll")] public static extern int GetDlgCtrlID(IntPtr window);
+    [DllImport("user32.dll")] public static extern bool RegisterHotKey(IntPtr window, int id, uint modifiers, uint key);
+    [DllImport("user32.dll")] public static extern bool UnregisterHotKey(IntPtr window, int id);
+    [DllImport("user32.dll", CharSet=CharSet.Unicode)] static extern int GetClassName(IntPtr window, StringBuilder name, int max);
+    /// <summary>
+    /// Every descendant of window that match accepts, in enumeration order.
+    /// </summary>
+    public static List<IntPtr> Children(IntPtr window, Func<IntPtr,bool> match) {
+        var found = new List<IntPtr>();
+        EnumProc callback = (h, p) => { if (match(h)) found.Add(h); return true; };
+        EnumChildWindows(window, callback, IntPtr.Zero);
+        GC.KeepAlive(callback);
+        return found;
+    }
+    /// <summary>
+    /// The first descendant with this control id, at any depth; IntPtr.Zero when there is none.
+    /// </summary>
+    public static IntPtr Child(IntPtr window, int id) { return Children(window, h => GetDlgCtrlID(h) == id).FirstOrDefault(); }
+    public static string Class(IntPtr window) { var name = new StringBuilder(256); return GetClassName(window, name, name.Capacity) > 0 ? name.ToString() : ""; }
+    /// <summary>
+    /// GetWindowText cannot read another process's controls, so WM_GETTEXT (0x000D) is sent with
+    /// abort-if-hung (2) and a 2 s wait. Returns "" when the text cannot be read.
+    /// </summary>
+    public static string Text(IntPtr window) {
+        var text = new StringBuilder(1024); IntPtr length;
+        return ReadText(window, 0x000D, (IntPtr)text.Capacity, text, 2, 2000u, out length) == IntPtr.Zero ? "" : text.ToString();
+    }
+    public static string FocusDescription(IntPtr timeline) {
+        uint pid;
+        var info = new GuiInfo { Size = Marshal.SizeOf(typeof(GuiInfo)) };
+        if (!GetGUIThreadInfo(GetWindowThreadProcessId(timeline, out pid), ref info)) return "Focus=unreadable";
+        return "Focus=" + info.Focus + " " + Class(info.Focus) + " " + (info.Focus == timeline ? "timeline" : IsChild(timeline, info.Focus) ? "inside timeline" : "elsewhere");
+    }
+}
 }
