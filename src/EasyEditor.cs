@@ -95,7 +95,7 @@ namespace EasyEditor {
             return (((h * 60L + m) * 60L + s) * 1000L) + f;
         }
         static void Need(bool condition, string message) {
-            if(!condition) throw new InvalidOperationException(message + " Batch stopped; review EDIUS before retrying.");
+            if(!condition) throw new InvalidOperationException(message + ". Batch stopped; review EDIUS before retrying.");
         }
         public static bool SingleFrame(string before, string after, int direction) {
             long start = Order(direction > 0 ? before : after);
