@@ -360,13 +360,13 @@ namespace EasyEditor {
                 return;
             }
             // The trimmed width grows with the frame count, up to a quarter of the clip.
-            int cut=6+w*Math.Min(Math.Max(Frames,1),100)/400, head0=BothEnds?cut:0;
-            using (var clip=new SolidBrush(Theme.Cyan)) e.Graphics.FillRectangle(clip,x+head0,y,w-head0-cut,h);
+            int cut=6+w*Math.Min(Math.Max(Frames,1),100)/400, inCut=BothEnds?cut:0; string label=Frames+"f";
+            using (var clip=new SolidBrush(Theme.Cyan)) e.Graphics.FillRectangle(clip,x+inCut,y,w-inCut-cut,h);
             using (var trim=new SolidBrush(Color.FromArgb(150,Theme.Red))) using (var font=Theme.Font(8f,FontStyle.Bold)) using (var text=new SolidBrush(Theme.Text)) {
+                var size=TextRenderer.MeasureText(label,font);
                 foreach (int left in BothEnds?new[]{x,x+w-cut}:new[]{x+w-cut}) {
                     e.Graphics.FillRectangle(trim,left,y,cut,h);
-                    var label=TextRenderer.MeasureText(Frames+"f",font);
-                    e.Graphics.DrawString(Frames+"f",font,text,left+cut/2-label.Width/2,y-label.Height-2);
+                    e.Graphics.DrawString(label,font,text,left+cut/2-size.Width/2,y-size.Height-2);
                 }
             }
         }
