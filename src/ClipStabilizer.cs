@@ -12,7 +12,8 @@ namespace EasyEditor {
     public sealed class ClipStabilizer {
         readonly object gate = new object();
         readonly Action<string> log;
-        volatile bool cancelled;
+        // The engine runs through a VideoCompressor of its own for each Run; its Exec kills the
+        // engine and throws OperationCanceledException once Stop has reached it.
         volatile VideoCompressor current;
         public bool Busy { get; private set; }
         public Action<int> Progress;
@@ -22,15 +23,9 @@ namespace EasyEditor {
         }
 
         public void Stop() {
-            cancelled = true;
             var running = current;
             if (running != null)
                 running.Stop();
-        }
-
-        void Check() {
-            if (cancelled)
-                throw new OperationCanceledException();
         }
 
         public static string FindEngine(string preferred) {
@@ -85,7 +80,6 @@ namespace EasyEditor {
                 if (Busy)
                     throw new InvalidOperationException("Stabilization is already running.");
                 Busy = true;
-                cancelled = false;
                 current = new VideoCompressor();
             }
             string transforms = null, temp = null;
@@ -102,7 +96,6 @@ namespace EasyEditor {
                 var media = current.Inspect(ffmpeg, source);
                 if (media.Hdr)
                     throw new InvalidOperationException("This is HDR footage. File mode is for 8-bit SDR video.");
-                Check();
                 transforms = Path.Combine(Path.GetTempPath(), "ee-stabilize-" + Guid.NewGuid().ToString("N") + ".trf");
                 temp = Path.Combine(Path.GetDirectoryName(dest), ".ee-stabilize-" + Guid.NewGuid().ToString("N") + ".mp4");
                 // Each pass reports half of the progress.
@@ -110,14 +103,12 @@ namespace EasyEditor {
                 current.Progress = (percent, text) => { if (Progress != null) Progress(pass * 50 + percent / 2); };
                 current.Exec(ffmpeg, new[] { "-hide_banner", "-nostdin", "-i", source, "-map", "0:v:0",
                     "-vf", "vidstabdetect=shakiness=6:result=" + FilterPath(transforms), "-progress", "pipe:1", "-nostats", "-f", "null", "-" }, media.Duration, false);
-                Check();
                 pass = 1;
                 var args = new List<string> { "-hide_banner", "-nostdin", "-n", "-i", source, "-map", "0:v:0", "-map", "0:a?",
                     "-vf", "vidstabtransform=input=" + FilterPath(transforms) + ":smoothing=" + new[] { 10, 20, 40 }[level] + ",scale=trunc(iw/2)*2:trunc(ih/2)*2" };
                 args.AddRange(VideoCompressor.EncodingArguments(new CompressionOptions { Quality = 0, Speed = 1 }, CompressionHardware.Cpu));
                 args.AddRange(new[] { "-c:a", "aac", "-b:a", "192k", "-movflags", "+faststart", "-progress", "pipe:1", "-nostats", temp });
                 current.Exec(ffmpeg, args, media.Duration, false);
-                Check();
                 if (!File.Exists(temp) || new FileInfo(temp).Length < 256)
                     throw new InvalidOperationException("No valid stabilized output was created.");
                 if (File.Exists(dest))
