@@ -46,8 +46,9 @@ static class EditorProgram {
     catch( AbandonedMutexException ) { first=true; }
     if( !first ) {
      // A second launch with --converter asks the running copy to open the converter and then exits
-     // with 0.
+     // with 0. A second --render-preview cannot render, so it fails like other command-line errors.
      if( args.Length==1 && args[0]=="--converter" ) { ConverterLaunchSignal.Send(); }
+     if( args.Length>=2 && args[0]=="--render-preview" ) { throw new InvalidOperationException( "Easy AI Editor 2.0 is already open. Close it, then render the preview." ); }
      return 0;
     }
     // The event must exist before Send from another process can open it. AutoReset means each Set

@@ -520,7 +520,7 @@ namespace EasyEditor
             preview.Controls.Add(check);
             check.Click += delegate {
                 if (operationPending || runner.Busy || clipStabilizer.Busy) return;
-                check.Enabled = false;
+                check.Enabled = false; operationPending = true;
                 StartWorker(delegate {
                     try {
                         runner.Connect();

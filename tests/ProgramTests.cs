@@ -2,6 +2,8 @@ using System;
 using System.Drawing;
 using System.IO;
 using System.Linq;
+using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
 using Xunit;
 
@@ -33,6 +35,26 @@ namespace EasyEditor.Tests {
                     Assert.Equal(page, tool.Text);
                     Assert.NotNull(Find<Panel>(form, x => x is CardPanel || x is AccentPanel));
                 }
+                form.Close();
+            }
+        }
+
+        [Fact]
+        public void PagesStayPutWhileTheStabilizerCheckRuns() {
+            using (var form = new EditorForm(false)) {
+                form.Show();
+                form.PreviewPage("Stabilizer");
+                Application.DoEvents();
+                var tool = Find<DarkSelect>(form, x => x.StableAccessibleName == "Choose editing tool");
+                var check = Find<Button>(form, x => x.Text == "Check Stabilizer availability");
+                check.PerformClick();
+                // The check's worker ends on the UI thread, so it is still running until messages are pumped.
+                form.PreviewPage("Studio");
+                Assert.Equal("Stabilizer", tool.Text);
+                while (!check.Enabled) Application.DoEvents();
+                Application.DoEvents();
+                form.PreviewPage("Studio");
+                Assert.Equal("Studio", tool.Text);
                 form.Close();
             }
         }
@@ -80,6 +102,19 @@ namespace EasyEditor.Tests {
                 string picture = Path.Combine(folder, "preview.png");
                 Assert.Equal(0, Support.Run(Support.Editor, "--render-preview", picture, "Clip In/Out Cut").Code);
                 using (var image = Image.FromFile(picture)) Assert.True(image.Width > 300 && image.Height > 300);
+
+                // With the editor already open for this user, the preview fails instead of exiting 0 with no file.
+                string second = Path.Combine(folder, "second.png");
+                var main = typeof(EditorForm).Assembly.GetType("EasyEditor.EditorProgram").GetMethod("Main", BindingFlags.NonPublic | BindingFlags.Static);
+                using (var open = new ManualResetEvent(false))
+                using (var done = new ManualResetEvent(false)) {
+                    var editor = new Thread(() => { using (var mutex = new Mutex(true, "Local\\EasyEditor2_" + Environment.UserName)) { open.Set(); done.WaitOne(); mutex.ReleaseMutex(); } });
+                    editor.Start(); open.WaitOne();
+                    try { Assert.Equal(1, main.Invoke(null, new object[] { new[] { "--render-preview", second } })); }
+                    finally { done.Set(); editor.Join(); }
+                }
+                Assert.False(File.Exists(second));
+                Assert.Contains("already open", File.ReadAllText(error));
             } finally {
                 if (saved.Length > 0) CustomerDetails.Save(saved);
                 Directory.Delete(folder, true);
