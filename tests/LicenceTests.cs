@@ -22,7 +22,7 @@ namespace EasyEditor.Tests {
                     Assert.Equal("Rivera Films", CustomerDetails.Read());
                 }
             } finally {
-                if (saved.Length > 0) CustomerDetails.Save(saved);
+                Support.RestoreCustomerName(saved);
             }
         }
 

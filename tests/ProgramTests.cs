@@ -116,7 +116,7 @@ namespace EasyEditor.Tests {
                 Assert.False(File.Exists(second));
                 Assert.Contains("already open", File.ReadAllText(error));
             } finally {
-                if (saved.Length > 0) CustomerDetails.Save(saved);
+                Support.RestoreCustomerName(saved);
                 Directory.Delete(folder, true);
             }
         }

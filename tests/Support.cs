@@ -20,6 +20,12 @@ namespace EasyEditor.Tests {
             return folder;
         }
 
+        // Puts back the customer name that a test replaced; with none saved before, the value is removed.
+        public static void RestoreCustomerName(string saved) {
+            if (saved.Length > 0) { CustomerDetails.Save(saved); return; }
+            using (var key = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(CustomerDetails.RegistryPath, true)) key?.DeleteValue("CustomerName", false);
+        }
+
         // Runs a program to its end. Mono starts a managed .exe by itself, as Windows does.
         public static (int Code, string Output, string Error) Run(string file, params string[] args) {
             var info = new ProcessStartInfo(file, string.Join(" ", args.Select(ClipStabilizer.Quote))) { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
