@@ -12,6 +12,7 @@ using System.Windows.Forms;
 using System.Web.Script.Serialization;
 namespace EasyEditor {
 public static class KeyInjector {
+    const ushort VK_CONTROL = 0x11, VK_MENU = 0x12, VK_SHIFT = 0x10;
     internal static Native.KeyInput Key(ushort vk, bool up) {
         // Virtual keys 0x21 to 0x2E (PgUp through Delete, including arrows and Home/End) need the
         // extended-key flag, or they may be read as their numeric-keypad twins.
@@ -27,7 +28,7 @@ public static class KeyInjector {
         // Leading ^ % + are taken as modifiers until the first other character, and duplicates are
         // ignored. For example, "^^a" gives Ctrl once.
         while (i < text.Length && "^%+".IndexOf(text[i]) >= 0) {
-            ushort vk = text[i] == '^' ? (ushort)0x11 : text[i] == '%' ? (ushort)0x12 : (ushort)0x10;
+            ushort vk = text[i] == '^' ? VK_CONTROL : text[i] == '%' ? VK_MENU : VK_SHIFT;
             if (!mods.Contains(vk)) mods.Add(vk); i++;
         }
         string chord = text.Substring(i);
@@ -56,9 +57,9 @@ public static class KeyInjector {
             int layoutMods = (scan >> 8) & 0xFF;
             // Modifiers the layout requires are added unless the text already asked for them, so
             // "+A" and "A" both press Shift once.
-            if ((layoutMods & 1) != 0 && !mods.Contains(0x10)) mods.Add(0x10);
-            if ((layoutMods & 2) != 0 && !mods.Contains(0x11)) mods.Add(0x11);
-            if ((layoutMods & 4) != 0 && !mods.Contains(0x12)) mods.Add(0x12);
+            if ((layoutMods & 1) != 0 && !mods.Contains(VK_SHIFT)) mods.Add(VK_SHIFT);
+            if ((layoutMods & 2) != 0 && !mods.Contains(VK_CONTROL)) mods.Add(VK_CONTROL);
+            if ((layoutMods & 4) != 0 && !mods.Contains(VK_MENU)) mods.Add(VK_MENU);
         }
         var keys = new List<Native.KeyInput>();
         // Press order is all modifiers down, then the main key down and up for each repeat, then
@@ -70,7 +71,6 @@ public static class KeyInjector {
     }
     public static void Validate(string text) { Plan(text); }
     public static void Send(string text) {
-        const int VK_CONTROL = 0x11, VK_MENU = 0x12, VK_SHIFT = 0x10;
         // Send refuses to start while the user physically holds Shift, Ctrl or Alt, because a held
         // key would combine with the injected chord.
         foreach (int modifier in new[] { VK_SHIFT, VK_CONTROL, VK_MENU })
@@ -80,7 +80,7 @@ public static class KeyInjector {
         // for all three modifiers, whether or not they were pressed.
         if (Native.SendInput((uint)keys.Length, keys, Marshal.SizeOf(typeof(Native.KeyInput))) != keys.Length) {
             // Never leave a modifier stuck after a partial input failure.
-            var release = new[] { Key(0x10, true), Key(0x11, true), Key(0x12, true) };
+            var release = new[] { Key(VK_SHIFT, true), Key(VK_CONTROL, true), Key(VK_MENU, true) };
             Native.SendInput((uint)release.Length, release, Marshal.SizeOf(typeof(Native.KeyInput)));
             throw new InvalidOperationException("Windows did not accept the shortcut. Match EDIUS's privilege level and retry.");
         }
