@@ -81,7 +81,7 @@ namespace EasyEditor
             right.BringToFront();
             var header = new Panel { Dock = DockStyle.Top, Height = Px(82) };
             right.Controls.Add(header);
-            title = Theme.Label("Your editing, accelerated.", Px(15), Px(12), Px(475), Px(33), 20, default(Color?), FontStyle.Bold);
+            title = Theme.Label("Your editing, accelerated.", Px(15), Px(12), Px(475), Px(33), 20, null, FontStyle.Bold);
             subtitle = Theme.Label("Choose a tool above. Resize this window to fit your workspace.", Px(15), Px(49), Px(475), Px(28), 11.5f, Theme.Muted, FontStyle.Regular);
             header.Controls.Add(title); header.Controls.Add(subtitle);
             connectionBadge = Theme.Label("EDIUS X / 11 / NOT CONNECTED", 0, 0, 1, 1, 11.5f, Theme.Muted, FontStyle.Regular);
@@ -180,7 +180,7 @@ namespace EasyEditor
             // Cards keep a 580 px minimum width; ResponsiveCard later fits them to the visible
             // width.
             var card = new CardPanel { Height = height, Width = Math.Max(580, stack.ClientSize.Width - 22), Margin = new Padding(0, 0, 0, 14) };
-            card.Controls.Add(Theme.Label(heading, 20, 15, card.Width - 40, 27, 13, default(Color?), FontStyle.Bold));
+            card.Controls.Add(Theme.Label(heading, 20, 15, card.Width - 40, 27, 13, null, FontStyle.Bold));
             card.Controls.Add(Theme.Label(description, 20, 47, card.Width - 40, 40, 9f, Theme.Muted, FontStyle.Regular));
             stack.Controls.Add(card);
             return card;
@@ -296,7 +296,7 @@ namespace EasyEditor
         void Studio()
         {
             var hero = new AccentPanel { Height = 139, Width = Math.Max(580, stack.ClientSize.Width - 22), Margin = new Padding(0, 0, 0, 14) };
-            hero.Controls.Add(Theme.Label("MAKE THE CUT.", 22, 18, 360, 40, 25, default(Color?), FontStyle.Bold));
+            hero.Controls.Add(Theme.Label("MAKE THE CUT.", 22, 18, 360, 40, 25, null, FontStyle.Bold));
             hero.Controls.Add(Theme.Label("Your footage. Your rhythm.", 24, 64, 360, 24, 11f, Theme.Muted, FontStyle.Regular));
             hero.Controls.Add(Theme.Label(license == null ? (HasAccess ? "Free demo / " + Remaining(access.Demo.Remaining) : "Try the free 24-hour demo below.") : "Licensed to " + license.Customer + "  /  Lifetime", 24, 105, 380, 23, 9, Theme.Cyan, FontStyle.Regular));
             // Anchored to the right so the art follows the card when ResponsiveCard widens it.
@@ -389,7 +389,7 @@ namespace EasyEditor
         void ClipCut()
         {
             var header = new AccentPanel { Height = 108, Width = Math.Max(580, stack.ClientSize.Width - 22), Margin = new Padding(0, 0, 0, 14) };
-            header.Controls.Add(Theme.Label("PRECISION. ON REPEAT.", 22, 18, 400, 35, 21, default(Color?), FontStyle.Bold));
+            header.Controls.Add(Theme.Label("PRECISION. ON REPEAT.", 22, 18, 400, 35, 21, null, FontStyle.Bold));
             header.Controls.Add(Theme.Label("Set your frames. Keep the moments that matter.", 24, 61, 400, 27, 9.5f, Theme.Muted, FontStyle.Regular));
             var diagram = new TimelineArt { Size = new Size(300, 108), Location = new Point(header.Width - 320, 0), Anchor = AnchorStyles.Top | AnchorStyles.Right };
             header.Controls.Add(diagram); stack.Controls.Add(header);
@@ -417,7 +417,7 @@ namespace EasyEditor
             }
             card.Controls.Add(Theme.Label("COMMAND DELAY (ms)", 20, 239, 180, 20, 8.5f, Theme.Muted, FontStyle.Bold));
             NumericUpDown delay = Theme.Number(20, 266, 150, 3000, Math.Max(150, Math.Min(3000, profile.CutDelay))); delay.Width = 142;
-            delay.Increment = new decimal(50); delay.AccessibleName = "Command delay in milliseconds"; card.Controls.Add(delay);
+            delay.Increment = 50; delay.AccessibleName = "Command delay in milliseconds"; card.Controls.Add(delay);
             CheckBox ripple = new CheckBox { Text = "Ripple · close the gaps", Location = new Point(191, 265), Size = new Size(245, 29), Checked = profile.CutRipple, ForeColor = Theme.Text, Font = Theme.Font(9.5f) };
             card.Controls.Add(ripple);
             card.Controls.Add(Theme.Label("Higher delay = slower commands", 469, 263, 190, 40, 8.5f, Theme.Muted));

@@ -337,7 +337,7 @@ namespace EasyEditor {
             }
             Guard();
             IntPtr result;
-            if (Native.SendMessageTimeout(Main, WmCommand, (IntPtr)(long)item.Item2, IntPtr.Zero, SmtoAbortIfHung, 2000u, out result) == IntPtr.Zero) {
+            if (Native.SendMessageTimeout(Main, WmCommand, (IntPtr)item.Item2, IntPtr.Zero, SmtoAbortIfHung, 2000u, out result) == IntPtr.Zero) {
                 throw new InvalidOperationException("EDIUS did not respond.");
             }
             return true;
@@ -865,7 +865,7 @@ namespace EasyEditor {
             // differ between builds.
             ushort command = TransitionCommands.Find(Process.GetProcessById(Pid).MainModule.FileName, right);
             IntPtr result;
-            if (Native.SendMessageTimeout(Timeline, WmCommand, (IntPtr)(int)command, IntPtr.Zero, SmtoAbortIfHung, 2000u, out result) == IntPtr.Zero) {
+            if (Native.SendMessageTimeout(Timeline, WmCommand, (IntPtr)command, IntPtr.Zero, SmtoAbortIfHung, 2000u, out result) == IntPtr.Zero) {
                 throw new InvalidOperationException("EDIUS did not respond to clip navigation.");
             }
             Thread.Sleep(180);
@@ -1000,7 +1000,7 @@ namespace EasyEditor {
             // as for a keyboard shortcut rather than a menu click. Example: id 0x0123 is sent as
             // 0x10123. The command goes to the timeline window, not the main window, so that the
             // focus set just before decides what it acts on.
-            if (Native.SendMessageTimeout(Timeline, WmCommand, (IntPtr)(long)(entry.Id | AcceleratorNotification), IntPtr.Zero, SmtoAbortIfHung, 2000u, out result) == IntPtr.Zero) {
+            if (Native.SendMessageTimeout(Timeline, WmCommand, (IntPtr)(entry.Id | AcceleratorNotification), IntPtr.Zero, SmtoAbortIfHung, 2000u, out result) == IntPtr.Zero) {
                 throw new InvalidOperationException("EDIUS did not respond to cleanup.");
             }
             Thread.Sleep(300);
