@@ -199,11 +199,11 @@ namespace EasyEditor {
                     // The trial encodes three frames from the same start point and filter as the
                     // real job. A driver that lists an encoder but cannot handle this resolution
                     // or format is rejected before the long run begins.
-                    var prob = new List<string> { "-hide_banner", "-nostdin", "-v", "error", "-ss", start.ToString("0.###", CultureInfo.InvariantCulture),
+                    var trial = new List<string> { "-hide_banner", "-nostdin", "-v", "error", "-ss", start.ToString("0.###", CultureInfo.InvariantCulture),
                         "-i", input, "-map", "0:v:0", "-vf", vf, "-an", "-frames:v", "3" };
-                    prob.AddRange(EncodingArguments(options, h));
-                    prob.AddRange(new[] { "-f", "null", "-" });
-                    Exec(engine, prob, 0, false, 15);
+                    trial.AddRange(EncodingArguments(options, h));
+                    trial.AddRange(new[] { "-f", "null", "-" });
+                    Exec(engine, trial, 0, false, 15);
                     return true;
                 } catch (OperationCanceledException) {
                     throw;
@@ -304,10 +304,10 @@ namespace EasyEditor {
                     // -tag:v when HEVC is on, otherwise -c:a. Input, map, filter and audio
                     // arguments stay as they were, so the CPU retry writes the same temp path with
                     // the same trimming.
-                    int start_args = args.IndexOf("-c:v");
-                    int end_args = args.IndexOf(o.Hevc ? "-tag:v" : "-c:a");
-                    args.RemoveRange(start_args, end_args - start_args);
-                    args.InsertRange(start_args, EncodingArguments(o, hardware));
+                    int encoderStart = args.IndexOf("-c:v");
+                    int encoderEnd = args.IndexOf(o.Hevc ? "-tag:v" : "-c:a");
+                    args.RemoveRange(encoderStart, encoderEnd - encoderStart);
+                    args.InsertRange(encoderStart, EncodingArguments(o, hardware));
                     Exec(engine, args, seconds, false, 0);
                 }
                 Check();
